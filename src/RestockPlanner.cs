@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+namespace VikingCraftingQuickDeposit{
+public sealed class RestockResult{public readonly System.Collections.ObjectModel.ReadOnlyCollection<TransferLine> Lines;public readonly System.Collections.ObjectModel.ReadOnlyCollection<Ingredient> Missing;internal RestockResult(List<TransferLine> lines,List<Ingredient> missing){Lines=lines.AsReadOnly();Missing=missing.AsReadOnly();}}
+public static class RestockPlanner{
+/// <summary>
+/// The player must not be one of the chests, and chest ids and rule prefabs must be unique. Chests
+/// are drained highest priority first, each in slot order.
+/// </summary>
+public static RestockResult Plan(InventoryRecord player,IEnumerable<InventoryRecord> chests,IEnumerable<SupplyRule> rules){if(player==null||chests==null||rules==null)throw new ArgumentNullException();var source=chests.ToList();var targets=rules.ToList();if(source.Any(s=>s==null||s.Id==player.Id)||source.Select(s=>s.Id).Distinct().Count()!=source.Count||targets.Any(t=>t==null)||targets.Select(t=>t.Prefab).Distinct().Count()!=targets.Count)throw new ArgumentException("Duplicate/invalid restock input");source=source.OrderByDescending(s=>s.Priority).ToList();var working=player.Stacks.ToList();var moves=new List<TransferLine>();var missing=new List<Ingredient>();foreach(SupplyRule target in targets){long existing=working.Where(s=>s.Item.Prefab==target.Prefab).Sum(s=>(long)s.Count);var peers=working.Concat(source.SelectMany(s=>s.Stacks)).Where(s=>s.Item.Prefab==target.Prefab).Select(s=>s.Item.MaxStack).ToList();int goal=peers.Count==0?target.Target:Math.Min(target.Target,peers.Min());int needed=(int)Math.Max(0,goal-existing);foreach(InventoryRecord inv in source)foreach(StackRecord stack in inv.Stacks.OrderBy(s=>s.Slot)){if(needed==0||stack.Item.Prefab!=target.Prefab||!CraftPlanner.CanConsume(stack)||stack.Available==0)continue;int requested=Math.Min(Math.Min(needed,stack.Available),stack.Item.MaxStack);int allowed=(int)Math.Max(0,Math.Min(target.Target,stack.Item.MaxStack)-existing);requested=Math.Min(requested,allowed);if(requested==0)continue;var sourcePlan=new InventoryRecord(inv.Id,inv.Revision,inv.Capacity,new[]{new StackRecord(stack.Item,stack.Slot,requested,0,false,false,false)},true,true,true,0,null);var targetPlan=new InventoryRecord(player.Id,player.Revision,player.Capacity,working,true,true,true,0,player.ReservedSlots);var result=DepositPlanner.Plan(sourcePlan,new[]{targetPlan},new DepositPolicy{MatchExistingPrefab=false});foreach(var move in result.Lines){var old=working.FirstOrDefault(s=>s.Slot==move.DestinationSlot);if(old!=null)working.Remove(old);working.Add(new StackRecord(old==null?move.Item:old.Item,move.DestinationSlot,move.Count+(old==null?0:old.Count),old==null?0:old.Reserve,old!=null&&old.Equipped,old!=null&&old.Locked,old!=null&&old.Hotbar));moves.Add(move);needed-=move.Count;existing+=move.Count;}}
+// Only the part that no chest could supply is reported.
+if(needed>0)missing.Add(new Ingredient(target.Prefab,needed,-1));}return new RestockResult(moves,missing);}
+}
+}
