@@ -56,6 +56,14 @@ namespace VikingCraftingQuickDeposit
       path.Reverse();
       return ":" + string.Join("/", path.ToArray());
     }
+    /// <summary>
+    /// Where the chest stands in the world; distances and ranges are measured from here.
+    /// </summary>
+    public static Vector3 EffectivePosition(Container chest) { return chest.transform.position; }
+    /// <summary>
+    /// Metres from the chest to the player.
+    /// </summary>
+    public static float Distance(Container chest, Player player) { return Vector3.Distance(EffectivePosition(chest), player.transform.position); }
     public static string Identity(Container chest) { var view = View(chest); return view == null || !view.IsValid() ? null : view.GetZDO().m_uid + Suffix(chest, view); }
     /// <summary>
     /// Rules are stored as "disabled" flags, so a key that was never written reads false and the

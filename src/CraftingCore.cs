@@ -17,7 +17,7 @@ public static class CraftPlanner{
  /// Only plain materials are consumed. Custom data is allowed only when it is standard material
  /// metadata.
  /// </summary>
- public static bool CanConsume(StackRecord s){return !s.Equipped&&!s.Locked&&!s.Item.QuestItem&&!s.Item.Equipment&&s.Item.Magic==MagicState.None&&(!s.Item.HasCustomData||s.Item.StandardMaterialMetadata);}
+ public static bool CanConsume(StackRecord s){return !s.Equipped&&!s.Locked&&!s.Item.QuestItem&&!s.Item.Equipment&&s.Item.Magic==MagicState.Normal&&(!s.Item.HasCustomData||s.Item.StandardMaterialMetadata);}
  /// <summary>
  /// Requirements sharing prefab and quality are merged, and exact-quality groups run before
  /// any-quality ones, so a wildcard cannot take a stack an exact match needs. Earlier selections

@@ -52,7 +52,7 @@ namespace VikingCraftingQuickDeposit
         /// </summary>
         public MagicState Inspect(ItemDrop.ItemData item)
         { if(Status==null)Discover(); if(Status=="absent")return MagicState.Normal; if(Status!="available")return MagicState.Unknown;
-            try { return getMagic.Invoke(null,new object[]{item})==null?MagicState.Normal:MagicState.Magic; }
+            try { return getMagic.Invoke(null,new object[]{item})==null?MagicState.Normal:MagicState.Enchanted; }
             catch { Status="unsupported"; return MagicState.Unknown; }
         }
         /// <summary>

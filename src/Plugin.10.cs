@@ -17,6 +17,7 @@ namespace VikingCraftingQuickDeposit
     {
         private sealed partial class GroupStockScope
         {
+            public Player player;
             public bool HasGroup(IGrouping<string, ItemDrop.ItemData> g)
             {
                 // Only stacks whose m_worldLevel is not below Game.m_worldLevel count toward the

@@ -94,7 +94,7 @@ namespace VikingCraftingQuickDeposit
         {
             // Harmony arguments are prefix, postfix, transpiler, finalizer. CountEnd is the
             // finalizer, so the count scope is restored even if the original throws.
-            MethodInfo built = AccessTools.Method(typeof(Player), "HaveRequirements", new Type[] { typeof(Piece), typeof(Player.RequirementMode) }); patches.Patch(built, new HarmonyMethod(typeof(Plugin), nameof(BuildCountBegin)), null, null, new HarmonyMethod(typeof(Plugin), nameof(CountEnd)), null);
+            MethodInfo built = AccessTools.Method(typeof(Player), "HaveRequirements", new Type[] { typeof(Piece), typeof(Player.RequirementMode) }); patches.Patch(built, new HarmonyMethod(typeof(Plugin), nameof(BuildCountBegin)), null, null, new HarmonyMethod(typeof(Plugin), nameof(CountEnd)));
             HookScoped(AccessTools.Method(typeof(Player), "HaveRequirementItems"), nameof(CraftCountBegin)); HookScoped(AccessTools.Method(typeof(InventoryGui), "SetupRequirement"), nameof(RequirementCountBegin));
             patches.Patch(AccessTools.Method(typeof(InventoryGui), "UpdateRecipeList"), new HarmonyMethod(typeof(DisplayCounts), nameof(DisplayCounts.BeginRefresh)), null, null, new HarmonyMethod(typeof(DisplayCounts), nameof(DisplayCounts.End)));
             patches.Patch(AccessTools.Method(typeof(InventoryGui), "SetupRequirement"), new HarmonyMethod(typeof(DisplayCounts), nameof(DisplayCounts.Begin)), null, null, new HarmonyMethod(typeof(DisplayCounts), nameof(DisplayCounts.End)));
@@ -191,11 +191,8 @@ namespace VikingCraftingQuickDeposit
                 // their captured values.
                 if (!items.TryGetValue(stack.Slot, out var item) ||
                     !OrdinaryMaterial(item, player)) return stack;
-                return new StackRecord(stack.Slot, stack.Prefab, stack.Quality,
-                    stack.World, item.m_stack, stack.Food, stack.FoodWater,
-                    stack.InitialFood, stack.FoodBurnTime, stack.FoodEffectLevel,
-                    stack.Durability, stack.Crafter, stack.CrafterId,
-                    stack.Vendor, stack.Deposit, stack.Seed);
+                return new StackRecord(stack.Item, stack.Slot, item.m_stack,
+                    stack.Reserve, stack.Equipped, stack.Locked, stack.Hotbar);
             });
             return new InventoryRecord(snapshot.Id, snapshot.Revision,
                 snapshot.Capacity, stacks, snapshot.QuickDepositEnabled,

@@ -143,7 +143,7 @@ namespace VikingCraftingQuickDeposit {
             IEnumerable<Ingredient> requirements){
             // Order is highest priority, then nearest, then identity, so ties always resolve the
             // same way.
-            return materialIndex.Find(requirements.Select(r=>r.Prefab)).Where(c=>IsEligibleLocal(
+            return materialIndex.Find(requirements.Select(r=>r.Prefab)).Where(c=>ContainerStorage.Eligible(
                 c,player,range,use)).OrderByDescending(ContainerStorage.Priority).ThenBy(c=>
                 ContainerStorage.Distance(c,player)).ThenBy(ContainerStorage.Identity,StringComparer.Ordinal).ToList();}
 
@@ -191,9 +191,13 @@ namespace VikingCraftingQuickDeposit {
             return ChestScanner.Containers.Where(c=>ContainerStorage.Distance(c,player)<=range&&
                 StorageInput.CombinedOpen(c.IsOpen()!=c.m_openedByPlayer)&&Vector3.Distance(
                 ContainerStorage.EffectivePosition(c),player.transform.position)<=OpenRange(use)&&
-                ContainerStorage.Eligible(c,player,use)).OrderByDescending(
+                ContainerStorage.Eligible(c,player,range,use)).OrderByDescending(
                 ContainerStorage.Priority).ThenBy(c=>ContainerStorage.Distance(c,player)).ThenBy(
                 ContainerStorage.Identity,StringComparer.Ordinal).ToList();}
+        /// <summary>
+        /// The configured radius of a use: crafting and building pulls have their own.
+        /// </summary>
+        private float OpenRange(StorageUse use){return use==StorageUse.Craft?PullRadius(false):use==StorageUse.Build?PullRadius(true):Radius();}
         private IEnumerable<TransferLine> PlanStorage(StorageAction action,InventoryRecord carried,
             InventoryRecord chest){
             if(action==StorageAction.Restock)return RestockPlanner.Plan(carried,

@@ -153,7 +153,7 @@ namespace VikingCraftingQuickDeposit
             // false, so Update does nothing.
             try
             { InstallHooks(); ready = true; Logger.LogInfo("Storage search, deposit, restock and material pulls loaded. Epic Loot: " + bridge.Status + "."); }
-            catch (Exception error) { patches.UnpatchSelf(); Logger.LogError("Storage initialization failed: " + error); }
+            catch (Exception error) { patches.UnpatchAll(patches.Id); Logger.LogError("Storage initialization failed: " + error); }
         }
         /// <summary>
         /// Values that are zero, negative, NaN or infinite fall back to 250 before ConfiguredRadius
@@ -208,7 +208,7 @@ namespace VikingCraftingQuickDeposit
             nextWarning = Time.realtimeSinceStartup + 30f; Logger.LogWarning(message);
         }
         private void OnDestroy()
-        { CloseSearch(); StopLocator(); DestroyChestButton(); DestroyTrash(); if (patches != null) patches.UnpatchSelf(); if (background != null) UnityEngine.Object.Destroy(background); if (Instance == this) Instance = null; }
+        { CloseSearch(); StopLocator(); DestroyChestButton(); DestroyTrash(); if (patches != null) patches.UnpatchAll(patches.Id); if (background != null) UnityEngine.Object.Destroy(background); if (Instance == this) Instance = null; }
         private void OnDisable()
         { CloseSearch(); StopLocator(); DestroyChestButton(); DestroyTrash(); if (scan != null) StopCoroutine(scan); scan = null; if (discoveryScan != null) StopCoroutine(discoveryScan); discoveryScan = null; searchRequested = false; scanner.Clear(); }
         private void InstallHooks()
@@ -251,7 +251,7 @@ namespace VikingCraftingQuickDeposit
                 patches.Patch(method, new HarmonyMethod(typeof(Plugin), "GameButton"), null);
             }
         }
-        private void Hook(Type type, string name, string before, string after)
+        private void Hook(Type type, string name, string before, string after = null)
         {
             MethodInfo method = AccessTools.Method(type, name);
             if (method == null) throw new MissingMethodException(type.Name + "." + name);

@@ -52,7 +52,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     public sealed class CountScope { public int Depth; public int EpicDepth; public bool Building; }
     static class DisplayCounts
     {
-        static void Begin(out int __state)
+        internal static void Begin(out int __state)
         {
             // The previous depth is saved and restored rather than decremented, so End always
             // returns the depth to its value at the matching Begin.
@@ -60,14 +60,14 @@ public sealed partial class Plugin : BaseUnityPlugin
             ++displayCountDepth;
         }
 
-        static void BeginRefresh(out int __state)
+        internal static void BeginRefresh(out int __state)
         {
             Begin(out __state);
             // A refresh also drops cached material counts.
             if (Instance != null) Instance.InvalidateMaterials();
         }
 
-        static void End(int __state)
+        internal static void End(int __state)
         {
             displayCountDepth = __state;
         }
@@ -105,6 +105,16 @@ public sealed partial class Plugin : BaseUnityPlugin
         public int Variant;
         public float Start;
         public float Duration;
+    }
+
+    /// <summary>
+    /// The finish callback for NativeTransfer.Execute. ConfirmTransfer finishes the journal after
+    /// confirmation, so a commit needs nothing more here; a prepared record whose transfer never
+    /// moved anything is archived as cancelled, which clears HasPending.
+    /// </summary>
+    static Action<bool> DeferCompletion(TransferJournal journal)
+    {
+        return committed => { if (!committed) journal.Finish(false); };
     }
 
     IEnumerator ConfirmTransfer(Player player, Container chest, TransferJournal journal, NativeTransferResult result, bool applied = true)

@@ -77,6 +77,13 @@ namespace VikingCraftingQuickDeposit
         }
 
         /// <summary>
+        /// The bag's record, with the local player's protected slots; the shared chest's record.
+        /// Two takes with nothing changed are equal under NativeTransfer.Same.
+        /// </summary>
+        private InventoryRecord PlayerRecord(Player player, Player local) { return ContainerStorage.CapturePlayer(player, bridge, favorites); }
+        private InventoryRecord ChestRecord(Container chest) { return NativeTransfer.Capture(ContainerStorage.Identity(chest), chest.GetInventory(), bridge, 0); }
+
+        /// <summary>
         /// Result.Granted is assigned only on the server or after the client wait. Every early exit
         /// leaves it untouched.
         /// </summary>

@@ -396,6 +396,35 @@ namespace VikingCraftingQuickDeposit
             actionRunning = true;
             StartCoroutine(RunShared(sharedView, plan, message, null, after));
         }
+        /// <summary>
+        /// Queues a move of amount from one side of the shared view to the other. Slots are y *
+        /// width + x, and pos (-1,-1) means anywhere. The stacks' identity and counts are taken now,
+        /// so a stack that changes before the lease is refused. A drop or use follows the move as
+        /// the game does it from the bag.
+        /// </summary>
+        private void QueueSharedMove(Inventory from, Inventory to, ItemDrop.ItemData item, Vector2i pos, int amount, bool drop, bool use)
+        {
+            Inventory box = sharedView.GetInventory();
+            int slot = item.m_gridPos.y * from.GetWidth() + item.m_gridPos.x, target = pos.x < 0 ? -1 : pos.y * to.GetWidth() + pos.x, count = item.m_stack;
+            string identity = NativeSnapshot.Capture(item, bridge).Identity;
+            ItemDrop.ItemData there = target < 0 ? null : to.GetItemAt(pos.x, pos.y);
+            string expected = there == null ? null : NativeSnapshot.Capture(there, bridge).Identity;
+            int expectedCount = there == null ? 0 : there.m_stack;
+            Action<TransferBatch> after = null;
+            if (drop || use) after = batch =>
+            {
+                Player player = Player.m_localPlayer;
+                Inventory bag = player.GetInventory();
+                foreach (TransferLine line in batch.Lines.Where(l => l.Destination == batch.Before[0].Id))
+                {
+                    ItemDrop.ItemData moved = bag.GetItemAt(line.DestinationSlot % bag.GetWidth(), line.DestinationSlot / bag.GetWidth());
+                    if (moved == null) continue;
+                    if (drop) player.DropItem(bag, moved, line.Count);
+                    else { player.UseItem(bag, moved, true); break; }
+                }
+            };
+            QueueShared((bag, chest) => SharedChestPlan.Move(bag, chest, from == box, to == box, slot, target, amount, identity, count, expected, expectedCount), null, after);
+        }
         private bool StorageReady
         {
             get

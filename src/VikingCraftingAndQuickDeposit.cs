@@ -56,7 +56,7 @@ namespace VikingCraftingQuickDeposit
                 // At or above this plugin version, the status text differs and the method returns
                 // early. Whatever GetMethod resolved above is kept.
                 if (Chainloader.PluginInfos.TryGetValue("RenraRel.VikingStoryteller", out info) &&
-                    info.Metadata.Version >= new Version(0, 4, 8))
+                    info.Metadata.Version >= new System.Version(0, 4, 8))
                 {
                     Status = "observer support detected; see Storyteller adapter status";
                     return;

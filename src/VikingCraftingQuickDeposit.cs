@@ -42,7 +42,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
             Notify("Server cooldown or storage connection unavailable. No items moved.");
             yield break;
         }
-        StorageUse use = action == StorageAction.Restock ? StorageUse.Pull : StorageUse.Deposit;
+        StorageUse use = action == StorageAction.Restock ? StorageUse.Restock : StorageUse.QuickDeposit;
         try {
             foreach (var chest in AvailableStorage(player, Radius(), use)) {
                 // The coroutine yields between chests, so the player is checked again for each
@@ -113,7 +113,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
                     }
                 // For example, 12 items moved with 1 busy chest gives Partial. Nothing moved gives
                 // Failed, whatever the misses.
-                ShowStorageResult(action, moved == 0 ? ResultState.Failed : misses.Count > 0 ? ResultState.Partial : ResultState.Success, moved, chests, misses);
+                ShowStorageResult(action, moved == 0 ? ResultState.Failed : misses.Count > 0 ? ResultState.Partial : ResultState.Complete, moved, chests, misses);
             }
         }
     }
