@@ -74,7 +74,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
                         batch = TransferBatch.Prepare(new[] { inventory, data.Inventory }, plan);
                         result = NativeTransfer.Execute(batch, new[] {
                             new NativeInventoryEndpoint(inventory.Id, ((Humanoid)player).GetInventory(), () => player != null && player == Player.m_localPlayer && !((Character)player).IsDead(), () => ContainerStorage.CapturePlayer(player, bridge, favorites), true),
-                            new NativeInventoryEndpoint(data.Inventory.Id, chest.GetInventory(), () => ContainerStorage.DepositEnabled(chest), () => ContainerStorage.Capture(chest, player, Radius(), use, bridge).Inventory)
+                            new NativeInventoryEndpoint(data.Inventory.Id, chest.GetInventory(), new ChestHoldScope { chestScope = new ChestScope { chest = chest }, useScope = new UseScope { use = use }, deposit = new DepositScope { player = player, owner = this }, acquired = acquired }.Holds, () => ContainerStorage.Capture(chest, player, Radius(), use, bridge).Inventory)
                         }, journal.Prepare, DeferCompletion(journal));
                     } catch (Exception ex) {
                         busy++; Logger.LogError("Storage action interrupted: " + ex);
