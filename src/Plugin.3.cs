@@ -363,10 +363,11 @@ namespace VikingCraftingQuickDeposit
                 if (!self.OrdinaryMaterial(item, true)) { __result = false; return false; }
                 inputs = inputs.Where(input => input.m_itemData.m_shared.m_name == item.m_shared.m_name).ToList();
             }
-            // A carried input is preferred, then the input matching the offered item. With
-            // neither, resource is null and StartRefill declines.
+            // A carried input is preferred, then the input matching the offered item, then one
+            // in storage.
             ItemDrop resource = inputs.FirstOrDefault(input => player.GetInventory().GetAllItems().Any(i => i.m_shared.m_name == input.m_itemData.m_shared.m_name && self.OrdinaryMaterial(i, true)))
-                ?? inputs.FirstOrDefault(input => input.m_itemData.m_shared.m_name == item?.m_shared.m_name);
+                ?? inputs.FirstOrDefault(input => input.m_itemData.m_shared.m_name == item?.m_shared.m_name)
+                ?? inputs.FirstOrDefault(input => self.HasRefill(player, input));
             __result = self.StartRefill(player, resource, () => self.SmelterRoom(__instance, player, true), ore =>
             {
                 refillNative++;

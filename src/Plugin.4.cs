@@ -22,7 +22,8 @@ namespace VikingCraftingQuickDeposit
             if ((bool)CookingDone.Invoke(__instance, null) || !self.CookingRoom(__instance, player, false)) return true;
             ItemDrop chosen = self.CookingResource(__instance, player);
             if (chosen == null) { __result = false; self.Notify("No usable cooking ingredients in your inventory or accessible storage."); return false; }
-            __result = self.StartRefill(player, chosen, () => false, item => self.OrdinaryMaterial(item, true));
+            var scope = new CookingScope { self = self, player = player, __instance = __instance, user = user };
+            __result = self.StartRefill(player, chosen, scope.HasRoom, item => { refillNative++; try { return scope.AddItem(item); } finally { refillNative--; } });
             return false;
         }
 
@@ -77,12 +78,14 @@ namespace VikingCraftingQuickDeposit
                 if (!self.OrdinaryMaterial(item, true)) { __result = false; return false; }
                 drawable = drawable.Where(i => self.OrdinaryMaterial(i.m_itemData, true));
             }
+            var scope = new ShieldScope { self = self, player = player, __instance = __instance, sw = sw, user = user, item = item };
+            // Without an item, a carried fuel is picked, then one in storage.
             // Two-pass match: first a fuel prefab equal to the used item in name, quality, world
             // level, equipped flag and drop prefab, then any prefab with the same name and
             // quality.
-            ItemDrop data = drawable.FirstOrDefault(i => i.m_itemData.m_shared.m_name == item.m_shared.m_name && i.m_itemData.m_quality == item.m_quality && i.m_itemData.m_worldLevel == item.m_worldLevel && item.m_equipped == i.m_itemData.m_equipped && item.m_dropPrefab == i.m_itemData.m_dropPrefab)
+            ItemDrop data = item == null ? drawable.FirstOrDefault(scope.HasRefillItem) ?? drawable.FirstOrDefault(scope.CanRefill) : drawable.FirstOrDefault(i => i.m_itemData.m_shared.m_name == item.m_shared.m_name && i.m_itemData.m_quality == item.m_quality && i.m_itemData.m_worldLevel == item.m_worldLevel && item.m_equipped == i.m_itemData.m_equipped && item.m_dropPrefab == i.m_itemData.m_dropPrefab)
                 ?? drawable.FirstOrDefault(i => item.m_shared.m_name == i.m_itemData.m_shared.m_name && item.m_quality == i.m_itemData.m_quality);
-            __result = self.StartRefill(player, data, () => false, candidate => self.OrdinaryMaterial(candidate, true));
+            __result = self.StartRefill(player, data, scope.HasRoom, candidate => { refillNative++; try { return scope.AddFuel(candidate); } finally { refillNative--; } });
             return false;
         }
 
