@@ -205,7 +205,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // The pending entry must include this character's inventory record.
             if (!pending.Before.Any(item => item.Id == playerId))
             {
-                Notify("Recovery belongs to another character.");
+                message = "Recovery belongs to another character.";
                 yield break;
             }
             List<InventoryRecord> current = new List<InventoryRecord>();
