@@ -17,8 +17,9 @@ namespace VikingCraftingQuickDeposit.Tests
         }
 
         [Fact]
-        public void NextActionVerifiesTheTransferInsteadOfStartingANewOne()
+        public void UnconfirmedDepositStaysPendingAndTheNextActionVerifiesIt()
         {
+            Assert.Contains("Storage outcome needs recovery. Further transfers are blocked; see the plugin log.", Notice);
             Deposit();
             Assert.Contains("Previous transfer verified complete. Press again for a new action.", Notice);
             Assert.Single(Admissions);
@@ -28,7 +29,7 @@ namespace VikingCraftingQuickDeposit.Tests
         }
 
         [Fact]
-        public void NothingMovedIsVerifiedUnchangedAndAnotherCharactersRecordIsRefused()
+        public void AnotherCharactersRecordIsRefusedAndNothingMovedIsVerifiedUnchanged()
         {
             Directory.CreateDirectory(Journal(1002));
             File.Copy(Path.Combine(Journal(), "pending.bin"), Path.Combine(Journal(1002), "pending.bin"));

@@ -7,10 +7,7 @@ using Xunit;
 
 namespace VikingCraftingQuickDeposit.Tests
 {
-    /// <summary>
-    /// The plugin runs on a client whose server peer is paired with a ZRpc the test holds: the test
-    /// plays the server, answering admissions and checking the chest hash of each observation.
-    /// </summary>
+    /// <summary>The plugin runs on a client; the test plays the server over a paired ZRpc.</summary>
     public abstract class StorageClientTest : HostTest
     {
         protected readonly ZRpc Server = new ZRpc();
@@ -65,7 +62,7 @@ namespace VikingCraftingQuickDeposit.Tests
     public class StorageClientTests : StorageClientTest
     {
         [Fact]
-        public void ClientSaysHelloEvery15SecondsAndIsReadyOnlyOnValidSettingsUsingTheServerRanges()
+        public void HelloEvery15sAndReadyOnlyOnValidSettingsWithTheServerRanges()
         {
             Load();
             Assert.Equal(1, Hellos);
@@ -85,7 +82,7 @@ namespace VikingCraftingQuickDeposit.Tests
         }
 
         [Fact]
-        public void QuickDepositWaitsForAdmissionAndFinishesTheCommitOnlyOnceTheServerConfirms()
+        public void DepositWaitsForAdmissionAndFinishesOnlyOnceTheServerConfirms()
         {
             AutoAdmit = AutoConfirm = false;
             Ready();
@@ -107,18 +104,6 @@ namespace VikingCraftingQuickDeposit.Tests
             Assert.Contains("Deposited 20 items into 1 chest.", Notice);
             Assert.False(Pending);
             Assert.Single(Directory.GetFiles(Journal(), "*.json"));
-        }
-
-        [Fact]
-        public void WithoutConfirmationTheJournalStaysPendingAndTheNoticeSaysSo()
-        {
-            AutoConfirm = false;
-            Ready();
-            Deposit(5.5f);
-            Assert.Single(Observations);
-            Assert.True(Pending);
-            Assert.Contains("Storage outcome needs recovery. Further transfers are blocked; see the plugin log.", Notice);
-            Assert.Contains("Server did not confirm the chest update.", Log);
         }
     }
 }
