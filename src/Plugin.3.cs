@@ -206,23 +206,8 @@ namespace VikingCraftingQuickDeposit
                 IDictionary selection = EpicSelection(__instance);
                 string key = EpicCostKey(costs), options = EpicOptionKey(__instance);
                 self.actionRunning = true;
-                self.StartCoroutine(self.GatherEpic(panel, player, source, requirements, delegate
-                {
-                    // The replay happens only if the table, the cost rows, the rarity, augment and
-                    // mode options, and the item selection all match the click. Otherwise the
-                    // panel is cancelled, so changed inputs are never spent.
-                    if (self.EpicContext(panel, player, source) && key == EpicCostKey(EpicCosts(__instance)) &&
-                        options == EpicOptionKey(__instance) && SameEpicSelection(selection, EpicSelection(__instance)))
-                    {
-                        physicalOnly++;
-                        epicNativeActionDepth++;
-                        // Both counters are raised only for the replayed call and are lowered in
-                        // finally even if it throws.
-                        try { __originalMethod.Invoke(__instance, null); }
-                        finally { epicNativeActionDepth--; physicalOnly--; }
-                    }
-                    else if (self.EpicContext(panel, player, source)) self.CancelEpic(panel, player, source);
-                }));
+                self.StartCoroutine(self.GatherEpic(panel, player, source, requirements, new EpicResumeScope { patch = new EpicPatchScope { self = self, player = player, __instance = __instance, __originalMethod = __originalMethod },
+                    panel = panel, source = source, selection = selection, key = key, options = options }.Resume));
                 return false;
             }
             catch (Exception exception)
