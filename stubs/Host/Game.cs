@@ -240,7 +240,7 @@ public class ItemDrop : MonoBehaviour
         public bool m_equipped, m_pickedUp;
         public GameObject m_dropPrefab;
         public ItemData Clone() { var copy = (ItemData)MemberwiseClone(); copy.m_customData = new Dictionary<string, string>(m_customData); return copy; }
-        public bool IsEquipable() => m_shared.m_itemType >= ItemType.OneHandedWeapon && m_shared.m_itemType != ItemType.Ammo && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Fish && m_shared.m_itemType != ItemType.Misc && m_shared.m_itemType != ItemType.AmmoNonEquipable;
+        public bool IsEquipable() => m_shared.m_itemType >= ItemType.OneHandedWeapon && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Fish && m_shared.m_itemType != ItemType.Misc && m_shared.m_itemType != ItemType.AmmoNonEquipable;
         public void Save(ZPackage pkg)
         {
             pkg.Write(m_dropPrefab == null ? 0 : m_dropPrefab.name.GetStableHashCode());

@@ -225,6 +225,8 @@ public class InventoryGui : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (player != null) m_availableRecipes.AddRange(recipes.Where(r => player.HaveRequirements(r, false, 1)));
     }
+    /// <summary>The craft button: crafts the selected recipe for the local player.</summary>
+    public void OnCraftPressed() { if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer); }
     /// <summary>Crafts the selected recipe: pays its cost from the player's inventory and adds the item.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void DoCrafting(Player player)
@@ -234,8 +236,19 @@ public class InventoryGui : MonoBehaviour
         int amount = m_multiCrafting ? m_multiCraftAmount : 1;
         if (!player.HaveRequirements(m_craftRecipe, false, quality, amount)) return;
         bool free = player.NoCostCheat() || ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
-        if (m_craftUpgradeItem != null) { m_craftUpgradeItem.m_quality = quality; if (!free) player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, amount); return; }
-        if (!free) player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, amount);
+        // A recipe that needs only one of its ingredients uses the first one carried in full, at one quality.
+        var used = m_craftRecipe.m_resources; int itemQuality = -1;
+        if (m_craftRecipe.m_requireOnlyOneIngredient && !free)
+        {
+            var first = (from r in used where r.m_resItem != null && r.GetAmount(quality) > 0
+                         from q in Enumerable.Range(1, r.m_resItem.m_itemData.m_shared.m_maxQuality)
+                         where player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name, q) >= r.GetAmount(quality) * amount
+                         select (r, q)).FirstOrDefault();
+            if (first.r == null) return;
+            used = new[] { first.r }; itemQuality = first.q;
+        }
+        if (m_craftUpgradeItem != null) { m_craftUpgradeItem.m_quality = quality; if (!free) player.ConsumeResources(used, quality, itemQuality, amount); return; }
+        if (!free) player.ConsumeResources(used, quality, itemQuality, amount);
         player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount * amount);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
