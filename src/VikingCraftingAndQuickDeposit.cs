@@ -245,7 +245,7 @@ namespace VikingCraftingQuickDeposit
                 return false;
             }
             // Mirror the normal chest action: indestructible player storage
-            // is not exposed merely because Valheim also uses Container for
+            // is not exposed merely because the game also uses Container for
             // graves and other player-protected inventories.
             if (chest.GetComponentInParent<Player>() != null ||
                 chest.GetComponent<TombStone>() != null)
