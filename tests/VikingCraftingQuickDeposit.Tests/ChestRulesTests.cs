@@ -13,7 +13,6 @@ namespace VikingCraftingQuickDeposit.Tests
         protected static InventoryGui Gui => InventoryGui.instance;
         protected static ItemDrop Sword(int quality = 1) => HostWorld.Item("Sword", "Sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, quality);
         protected const string Unshared = "[Shared chests]\nEnabled = false\n";
-        protected void Cfg(string text) { Directory.CreateDirectory(ConfigDir); File.WriteAllText(Path.Combine(ConfigDir, "RenraRel.VikingCraftingAndQuickDeposit.cfg"), text); }
         protected Container Chest(float x, ItemDrop item, int count, int w = 5, int h = 2)
         {
             Container chest = HostWorld.SpawnChest("Chest" + x, new Vector3(x, 0, 0), w, h);
@@ -69,7 +68,7 @@ namespace VikingCraftingQuickDeposit.Tests
         [Fact]
         public void UnsharedButtonsApplyAtOnceNeedReachAndHigherPriorityGoesFirst()
         {
-            Cfg(Unshared);
+            PresetConfig(Unshared);
             SpawnPlayer();
             Container near = Chest(2, Wood, 5), far = Chest(4, Wood, 5);
             ContainerStorage.View(near).GetZDO().Set("VCQD_Priority_v1", -25);
@@ -95,7 +94,7 @@ namespace VikingCraftingQuickDeposit.Tests
         [Theory, InlineData(true), InlineData(false)]
         public void SortOrdersTheChestRowByRowAndSavesIt(bool shared)
         {
-            if (!shared) Cfg(Unshared);
+            if (!shared) PresetConfig(Unshared);
             SpawnPlayer();
             ItemDrop sword = Sword(3);
             Container chest = Chest(2, Wood, 2, 3, 3);

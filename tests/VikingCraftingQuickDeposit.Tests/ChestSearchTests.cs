@@ -189,8 +189,7 @@ namespace VikingCraftingQuickDeposit.Tests
         [Fact]
         public void NothingIsLearnedWithLearnRecipesFromChestsOff()
         {
-            Directory.CreateDirectory(ConfigDir);
-            File.WriteAllText(Path.Combine(ConfigDir, "RenraRel.VikingCraftingAndQuickDeposit.cfg"), "[Discovery]\nLearnRecipesFromChests = false\n");
+            PresetConfig("[Discovery]\nLearnRecipesFromChests = false\n");
             Start();
             Engine.Wait(6f);
             Open();

@@ -76,8 +76,7 @@ namespace VikingCraftingQuickDeposit.Tests
         public void CraftingLeavesProtectedSlotsAndEquippedItemsAlone()
         {
             var arrow = HostWorld.Item("Arrow", "Arrow", ItemDrop.ItemData.ItemType.Ammo, 100);
-            Directory.CreateDirectory(ConfigDir);
-            File.WriteAllText(Path.Combine(ConfigDir, "RenraRel.VikingCraftingAndQuickDeposit.cfg"), "[Supplies 1001]\nFavoriteSlots = 0:0\n");
+            PresetConfig("[Supplies 1001]\nFavoriteSlots = 0:0\n");
             World();
             Put(Bag, Wood, 5, 0, 0);
             Put(Bag, arrow, 20, 1, 0);

@@ -111,7 +111,7 @@ namespace VikingCraftingQuickDeposit.Tests
         [Fact]
         public void QuickDepositKeepsEnchantedItemsUnlessAllowed()
         {
-            File.WriteAllText(Path.Combine(Directory.CreateDirectory(ConfigDir).FullName, "RenraRel.VikingCraftingAndQuickDeposit.cfg"), "[Quick Deposit]\nAllowEquipment = true\n");
+            PresetConfig("[Quick Deposit]\nAllowEquipment = true\n");
             SpawnPlayer();
             Container armory = HostWorld.SpawnChest("Armory", new Vector3(2, 0, 0));
             Put(armory.GetInventory(), Sword, 1, 0, 0);

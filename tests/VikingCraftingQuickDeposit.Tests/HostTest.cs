@@ -27,6 +27,9 @@ namespace VikingCraftingQuickDeposit.Tests
             Stone = HostWorld.Item("Stone", "Stone");
             Resin = HostWorld.Item("Resin", "Resin");
         }
+        protected string ConfigFile => Path.Combine(ConfigDir, "RenraRel.VikingCraftingAndQuickDeposit.cfg");
+        /// <summary>Writes the plugin's config file, as a player edits it before the game starts.</summary>
+        protected void PresetConfig(string text) { Directory.CreateDirectory(ConfigDir); File.WriteAllText(ConfigFile, text); }
         protected Player SpawnPlayer(long id = 1001) => Player = HostWorld.SpawnPlayer(id, Vector3.zero);
         /// <summary>Loads the plugin the way BepInEx does and lets a couple of frames run.</summary>
         protected Plugin Load()

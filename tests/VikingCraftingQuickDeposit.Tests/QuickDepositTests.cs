@@ -12,7 +12,7 @@ namespace VikingCraftingQuickDeposit.Tests
         public void DepositMovesCarriedItemsIntoChestsHoldingThem()
         {
             ItemDrop arrow = HostWorld.Item("ArrowWood", "Wood arrow", ItemDrop.ItemData.ItemType.Ammo, 100);
-            File.WriteAllText(Path.Combine(Directory.CreateDirectory(ConfigDir).FullName, "RenraRel.VikingCraftingAndQuickDeposit.cfg"), "[Supplies 1001]\nFavoriteSlots = 4:1\n");
+            PresetConfig("[Supplies 1001]\nFavoriteSlots = 4:1\n");
             SpawnPlayer();
             Container woods = HostWorld.SpawnChest("Woods", new Vector3(2, 0, 0)), stones = HostWorld.SpawnChest("Stones", new Vector3(-2, 0, 0));
             Put(woods.GetInventory(), Wood, 5, 0, 0);

@@ -19,7 +19,7 @@ namespace VikingCraftingQuickDeposit.Tests
             Assert.Contains("Storage search, deposit, restock and material pulls loaded. Epic Loot: absent.", Log);
             Assert.Contains("Storyteller integration: absent", Log);
             Assert.DoesNotContain("Storage initialization failed", Log);
-            string cfg = System.IO.File.ReadAllText(System.IO.Path.Combine(ConfigDir, Id + ".cfg"));
+            string cfg = System.IO.File.ReadAllText(ConfigFile);
             Assert.Contains("QuickDeposit = Period", cfg);
             Assert.Contains("ChestSearch = F + LeftControl", cfg);
             Assert.Contains("[Supplies 1001]", cfg);

@@ -48,7 +48,7 @@ namespace VikingCraftingQuickDeposit.Tests
             GUI.Click("Protected slots"); Engine.Frame();
             GUI.Click("Row 2, slot 1 — Wood"); Engine.Frame();
             Assert.True(Control("Toggle", "Row 2, slot 1 — Wood").Value);
-            Assert.Contains("FavoriteSlots = 0:1", File.ReadAllText(Cfg));
+            Assert.Contains("FavoriteSlots = 0:1", File.ReadAllText(ConfigFile));
             Engine.Press(KeyCode.Escape); Engine.Frames(2);
             var piece = new GameObject("Stake", typeof(Piece)).GetComponent<Piece>();
             piece.m_resources = new[] { new Piece.Requirement { m_resItem = Wood, m_amount = 3 } };
@@ -91,7 +91,7 @@ namespace VikingCraftingQuickDeposit.Tests
         public void AnUnreadableSavedRuleKeepsTransfersOffAndIsNotOverwritten()
         {
             Directory.CreateDirectory(ConfigDir);
-            File.WriteAllText(Cfg, "[Supplies 1001]\nItemRules = not-a-rule\n");
+            PresetConfig("[Supplies 1001]\nItemRules = not-a-rule\n");
             SpawnPlayer();
             var chest = HostWorld.SpawnChest("Store", new Vector3(3, 0, 2));
             Put(chest.GetInventory(), Wood, 1, 0, 0);
@@ -103,7 +103,7 @@ namespace VikingCraftingQuickDeposit.Tests
             Engine.Hold(KeyCode.LeftAlt); InventoryGui.instance.m_playerGrid.GetElement(1, 1, 8).OnPointerDown(); Engine.Release(KeyCode.LeftAlt);
             InventoryGui.instance.Hide(); Engine.Wait(1f);
             Assert.Equal(5, Count(Player.GetInventory(), Wood));
-            Assert.Contains("ItemRules = not-a-rule", File.ReadAllText(Cfg));
+            Assert.Contains("ItemRules = not-a-rule", File.ReadAllText(ConfigFile));
             Assert.Contains("Saved rules could not be read.", Log);
         }
     }

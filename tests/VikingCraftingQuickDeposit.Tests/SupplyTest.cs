@@ -9,7 +9,6 @@ namespace VikingCraftingQuickDeposit.Tests
     /// <summary>What the restock and rules tests share: the rules window, a chest's controls and the saved config.</summary>
     public abstract class SupplyTest : HostTest
     {
-        protected string Cfg => Path.Combine(ConfigDir, "RenraRel.VikingCraftingAndQuickDeposit.cfg");
         /// <summary>Ctrl+F, then the "Deposit & restock rules" tab.</summary>
         protected static void OpenRules()
         {

@@ -14,7 +14,7 @@ namespace VikingCraftingQuickDeposit.Tests
         [Fact]
         public void TrashDeletesTheDraggedAmountAndRefusesWithTheReason()
         {
-            Cfg("[Supplies 1001]\nFavoriteSlots = 2:1\n");
+            PresetConfig("[Supplies 1001]\nFavoriteSlots = 2:1\n");
             SpawnPlayer();
             ItemDrop sword = Sword(), key = HostWorld.Item("Key", "Key");
             key.m_itemData.m_shared.m_questItem = true;
