@@ -90,7 +90,6 @@ namespace VikingCraftingQuickDeposit.Tests
         [Fact]
         public void AnUnreadableSavedRuleKeepsTransfersOffAndIsNotOverwritten()
         {
-            Directory.CreateDirectory(ConfigDir);
             PresetConfig("[Supplies 1001]\nItemRules = not-a-rule\n");
             SpawnPlayer();
             var chest = HostWorld.SpawnChest("Store", new Vector3(3, 0, 2));
