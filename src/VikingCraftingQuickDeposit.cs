@@ -112,8 +112,8 @@ public sealed partial class Plugin : BaseUnityPlugin {
                         misses.Add(m.Count + " " + (Localization.instance == null ? name : Localization.instance.Localize(name)));
                     }
                 // For example, 12 items moved with 1 busy chest gives Partial. Nothing moved gives
-                // Failed, whatever the misses.
-                ShowStorageResult(action, moved == 0 ? ResultState.Failed : misses.Count > 0 ? ResultState.Partial : ResultState.Complete, moved, chests, misses);
+                // Failed when a chest was busy or unavailable, else NoChange.
+                ShowStorageResult(action, moved == 0 ? (busy > 0 ? ResultState.Failed : ResultState.NoChange) : misses.Count > 0 ? ResultState.Partial : ResultState.Complete, moved, chests, misses);
             }
         }
     }

@@ -82,6 +82,17 @@ namespace VikingCraftingQuickDeposit.Tests
             Engine.Wait(0.5f);
             Assert.Equal(4, Count(bag, Wood));
             Assert.Equal(15, Count(woods.GetInventory(), Wood));
+            Assert.Contains("No eligible items to move.", Labels);
+
+            Engine.Wait(3f);
+            // Another player's storage action holds the wood chest: it is busy, so the run failed.
+            ZDO wood = woods.GetComponent<ZNetView>().GetZDO();
+            wood.Set(ZDOVars.s_inUse, false);
+            wood.Set("VCQD_Lease", "0123456789abcdef0123456789abcdef");
+            wood.Set("VCQD_LeaseUntil", ZNet.instance.GetTime().Ticks + System.TimeSpan.FromSeconds(12).Ticks);
+            Engine.Press(KeyCode.Period);
+            Engine.Wait(0.5f);
+            Assert.Equal(4, Count(bag, Wood));
             Assert.Contains("Storage request failed. Check storage before retrying.", Labels);
         }
     }

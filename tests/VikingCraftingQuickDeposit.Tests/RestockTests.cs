@@ -21,6 +21,11 @@ namespace VikingCraftingQuickDeposit.Tests
             Assert.Contains("Restocked 10 items from 1 chest. Unavailable: 15 Wood.", Labels);
             Assert.Equal(15, Count(Player.GetInventory(), Wood));
             Assert.Equal(0, Count(chest.GetInventory(), Wood));
+
+            // Storage has no more wood: nothing to move is no failure, and the shortage is named.
+            Engine.Wait(3f);
+            Engine.Press(KeyCode.Comma); Engine.Wait(1f);
+            Assert.Contains("Already stocked, or no supplies available. Unavailable: 15 Wood.", Labels);
         }
     }
 }
