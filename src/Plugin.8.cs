@@ -192,6 +192,29 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
     }
 
+    /// <summary>
+    /// Hands each line of a committed transfer to the Storyteller add-on. Slot counts start from
+    /// the batch's Before records and follow the lines in order, so lines sharing a slot each get
+    /// their own; Craft and Build report destination counts 0 and 0.
+    /// </summary>
+    void ReportCommit(Player player, Container chest, TransferBatch batch, string operation, StorageAction action)
+    {
+        var counts = batch.Before.SelectMany(i => i.Stacks.Select(s => (i.Id, s.Slot, s.Count))).ToDictionary(s => (s.Id, s.Slot), s => s.Count);
+        bool pull = action == StorageAction.Craft || action == StorageAction.Build;
+        for (int n = 0; n < batch.Lines.Count; n++)
+        {
+            TransferLine line = batch.Lines[n];
+            Inventory destination = line.Destination == batch.Before[0].Id ? player.GetInventory() : chest.GetInventory();
+            int source = counts[(line.Source, line.SourceSlot)];
+            counts.TryGetValue((line.Destination, line.DestinationSlot), out int held);
+            counts[(line.Source, line.SourceSlot)] = source - line.Count;
+            counts[(line.Destination, line.DestinationSlot)] = held + line.Count;
+            storyteller.Report(ZNet.instance.GetUID(), player.GetPlayerID().ToString(), Guid.ParseExact(operation, "N"), n, action, chest,
+                destination.GetItemAt(line.DestinationSlot % destination.GetWidth(), line.DestinationSlot / destination.GetWidth()),
+                line.Count, true, source, source - line.Count, pull ? 0 : held, pull ? 0 : held + line.Count);
+        }
+    }
+
     IEnumerator CheckRecovery(Player player, TransferJournal journal)
     {
         NativeTransferResult recoveryResult = null;

@@ -141,14 +141,14 @@ namespace VikingCraftingQuickDeposit
                     yield return ownership.Acquire(chest, player, acquired);
                     if (!acquired.Granted) continue;
                     try {
-                        NativeTransferResult result = null;
+                        NativeTransferResult result = null; TransferBatch batch = null; string operation = null;
                         try {
                             // Contents may have changed while waiting for the lock. Null means the
                             // chest is no longer usable.
                             InventoryRecord before = CraftChest(chest, player, range, use);
                             if (before == null) continue;
                             InventoryRecord beforeBag = CraftBag(player);
-                            TransferBatch batch = MaterialPull.Plan(beforeBag, before, requirements, building, currentMissing());
+                            batch = MaterialPull.Plan(beforeBag, before, requirements, building, currentMissing());
                             if (batch.Lines.Count == 0) continue;
                             NativeInventoryEndpoint[] ep = new NativeInventoryEndpoint[] {
                                 new NativeInventoryEndpoint(beforeBag.Id, ((Humanoid)player).GetInventory(), () => StorageReady && player != null && player == Player.m_localPlayer && !player.IsDead(), () => CraftBag(player), true),
@@ -156,10 +156,11 @@ namespace VikingCraftingQuickDeposit
                             };
                             batch.Purpose = purpose;
                             result = NativeTransfer.Execute(batch, ep, journal.Prepare, DeferCompletion(journal));
+                            if (result.Committed) operation = journal.InspectPending().Operation;
                         } catch (Exception ex) { Logger.LogError("Material pull: " + ex); failed = true; break; }
                         yield return ConfirmTransfer(player, chest, journal, result, true);
                         // Failures that do not need recovery move on to the next chest.
-                        if (result.Committed) { moved += result.Items; missing = currentMissing(); }
+                        if (result.Committed) { moved += result.Items; missing = currentMissing(); ReportCommit(player, chest, batch, operation, building ? StorageAction.Build : StorageAction.Craft); }
                         else if (result.NeedsRecovery) { failed = true; break; }
                     } finally { ChestOwnership.Release(chest, acquired.Operation); }
                 }

@@ -63,7 +63,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
                     busy++; Logger.LogDebug("Storage skipped: " + acquired.Error); continue;
                 }
                 try {
-                    NativeTransferResult result = null; TransferBatch batch = null;
+                    NativeTransferResult result = null; TransferBatch batch = null; string operation = null;
                     try {
                         // Captured again after acquiring, because the chest or inventory may have
                         // changed while the acquire yielded. Lost ownership counts as busy.
@@ -76,6 +76,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
                             new NativeInventoryEndpoint(inventory.Id, ((Humanoid)player).GetInventory(), () => player != null && player == Player.m_localPlayer && !((Character)player).IsDead(), () => ContainerStorage.CapturePlayer(player, bridge, favorites), true),
                             new NativeInventoryEndpoint(data.Inventory.Id, chest.GetInventory(), new ChestHoldScope { chestScope = new ChestScope { chest = chest }, useScope = new UseScope { use = use }, deposit = new DepositScope { player = player, owner = this }, acquired = acquired }.Holds, () => ContainerStorage.Capture(chest, player, Radius(), use, bridge).Inventory)
                         }, journal.Prepare, DeferCompletion(journal));
+                        if (result.Committed) operation = journal.InspectPending().Operation;
                     } catch (Exception ex) {
                         busy++; Logger.LogError("Storage action interrupted: " + ex);
                         // A throw that leaves a pending journal entry makes the outcome unknown,
@@ -86,7 +87,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
                     if (result == null) continue;
                     yield return ConfirmTransfer(player, chest, journal, result, true);
                     if (result.Committed) {
-                        moved += result.Items; chests++;
+                        moved += result.Items; chests++; ReportCommit(player, chest, batch, operation, action);
                         if (action == StorageAction.QuickDeposit) DepositFlight(batch, player, chest);
                     }
                     else {

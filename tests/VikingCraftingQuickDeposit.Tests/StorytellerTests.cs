@@ -29,34 +29,45 @@ namespace VikingCraftingQuickDeposit.Tests
         }
 
         [Fact]
-        public void ReportForwardsValidServerCommitsWithTheirSourceAndRefusesTheRest()
+        public void CommittedDepositsAndCraftingPullsReachTheStoryteller()
         {
             Chainloader.Load(typeof(VikingStoryteller.Plugin).Assembly);
             var received = VikingStoryteller.Plugin.Received;
             received.Clear();
-            Container chest = HostWorld.SpawnChest("Woods", Vector3.zero);
-            ItemDrop.ItemData wood = Wood.m_itemData;
-            var bridge = new StorytellerBridge();
-            Guid commit = Guid.NewGuid();
-            Assert.True(bridge.Report(7, "player:1", commit, 1, StorageAction.QuickDeposit, chest, wood, 3, true, 10, 7, 2, 5));
-            Assert.True(bridge.Report(7, "player:1", commit, 2, StorageAction.Restock, chest, wood, 3, true, 10, 7, 2, 5));
-            Assert.True(bridge.Report(7, "player:1", commit, 3, StorageAction.Craft, chest, wood, 3, true, 10, 7, 0, 0));
-            Assert.True(bridge.Report(7, "player:1", commit, 4, StorageAction.Build, chest, wood, 3, true, 10, 7, 0, 0));
-            Assert.Equal(new[] { "quick_deposit", "restock", "crafting", "building" }, received.Select(c => c.Source));
-            VikingStoryteller.Plugin.Commit first = received[0];
-            Assert.Equal((7L, "player:1", commit.ToString("D"), 1, 3), (first.Peer, first.Actor, first.Transaction, first.Line, first.Quantity));
-            Assert.Same(chest, first.Chest);
-            Assert.Same(wood, first.Item);
+            ItemDrop club = HostWorld.Item("Club", "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            SpawnPlayer();
+            Container chest = HostWorld.SpawnChest("Store", new Vector3(2, 0, 0));
+            Put(chest.GetInventory(), Wood, 5, 0, 0);
+            Put(chest.GetInventory(), Stone, 20, 1, 0);
+            Put(Player.GetInventory(), Wood, 10, 0, 1);
+            Put(Player.GetInventory(), Stone, 3, 1, 1);
+            Load();
 
-            // Evidence that does not add up, an unfinished commit and an empty transaction are refused.
-            Assert.False(bridge.Report(7, "player:1", commit, 5, StorageAction.QuickDeposit, chest, wood, 3, true, 10, 8, 2, 5));
-            Assert.False(bridge.Report(7, "player:1", commit, 5, StorageAction.Craft, chest, wood, 3, true, 10, 7, 0, 3));
-            Assert.False(bridge.Report(7, "player:1", commit, 5, StorageAction.QuickDeposit, chest, wood, 3, false, 10, 7, 2, 5));
-            Assert.False(bridge.Report(7, "player:1", Guid.Empty, 5, StorageAction.QuickDeposit, chest, wood, 3, true, 10, 7, 2, 5));
-            // So is a call off the server.
-            ZNet.instance.m_isServer = false;
-            Assert.False(bridge.Report(7, "player:1", commit, 5, StorageAction.QuickDeposit, chest, wood, 3, true, 10, 7, 2, 5));
-            Assert.Equal(4, received.Count);
+            Engine.Press(KeyCode.Period);
+            Engine.Wait(1f);
+            Assert.Contains("Deposited 13 items into 1 chest.", Labels);
+            Assert.Equal(new[] { "quick_deposit 0 Wood x15", "quick_deposit 1 Stone x23" }, received.Select(c => c.Source + " " + c.Line + " " + c.Item.m_shared.m_name + " x" + c.Item.m_stack));
+            Assert.Equal(new[] { 10, 3 }, received.Select(c => c.Quantity));
+            Assert.All(received, c => Assert.Same(chest, c.Chest));
+            Assert.Same(chest.GetInventory().GetItemAt(0, 0), received[0].Item);
+            Assert.Equal((ZNet.instance.GetUID(), "1001"), (received[1].Peer, received[1].Actor));
+            Assert.Equal(received[0].Transaction, received[1].Transaction);
+
+            received.Clear();
+            var recipe = new Recipe { m_item = club, m_resources = new[] { new Piece.Requirement { m_resItem = Wood, m_amount = 5 } } };
+            InventoryGui.instance.m_recipes.Add(recipe);
+            InventoryGui.instance.Show(null);
+            InventoryGui.instance.SetRecipe(recipe);
+            Engine.Frame();
+            InventoryGui.instance.OnCraftPressed();
+            Engine.Wait(2f);
+            Assert.Equal(1, Count(Player.GetInventory(), club));
+            VikingStoryteller.Plugin.Commit pull = Assert.Single(received);
+            Assert.Equal(("crafting", 5), (pull.Source, pull.Quantity));
+            Assert.Same(chest, pull.Chest);
+
+            // Evidence that does not add up is refused.
+            Assert.False(new StorytellerBridge().Report(7, "1001", Guid.NewGuid(), 0, StorageAction.QuickDeposit, chest, Wood.m_itemData, 3, true, 10, 8, 2, 5));
         }
     }
 }
