@@ -201,6 +201,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         var counts = batch.Before.SelectMany(i => i.Stacks.Select(s => (i.Id, s.Slot, s.Count))).ToDictionary(s => (s.Id, s.Slot), s => s.Count);
         bool pull = action == StorageAction.Craft || action == StorageAction.Build;
+        Guid transaction = Guid.ParseExact(operation, "N");
         for (int n = 0; n < batch.Lines.Count; n++)
         {
             TransferLine line = batch.Lines[n];
@@ -209,7 +210,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             counts.TryGetValue((line.Destination, line.DestinationSlot), out int held);
             counts[(line.Source, line.SourceSlot)] = source - line.Count;
             counts[(line.Destination, line.DestinationSlot)] = held + line.Count;
-            storyteller.Report(ZNet.instance.GetUID(), player.GetPlayerID().ToString(), Guid.ParseExact(operation, "N"), n, action, chest,
+            storyteller.Report(ZNet.instance.GetUID(), player.GetPlayerID().ToString(), transaction, n, action, chest,
                 destination.GetItemAt(line.DestinationSlot % destination.GetWidth(), line.DestinationSlot / destination.GetWidth()),
                 line.Count, true, source, source - line.Count, pull ? 0 : held, pull ? 0 : held + line.Count);
         }

@@ -24,15 +24,6 @@ namespace VikingCraftingQuickDeposit.Tests
         static Piece.Requirement Needs(ItemDrop item, int amount) => new Piece.Requirement { m_resItem = item, m_amount = amount };
         Recipe ClubRecipe(params Piece.Requirement[] resources) => new Recipe { m_item = Club, m_resources = resources };
         Piece Bench() { var piece = new GameObject("Bench", typeof(Piece)).GetComponent<Piece>(); piece.m_resources = new[] { Needs(Wood, 10), Needs(Stone, 2) }; return piece; }
-        /// <summary>Selects the recipe in the crafting panel and presses Craft, then lets any gathering finish.</summary>
-        static void Craft(Recipe recipe)
-        {
-            InventoryGui.instance.Show(null);
-            InventoryGui.instance.SetRecipe(recipe);
-            Engine.Frame();
-            InventoryGui.instance.OnCraftPressed();
-            Engine.Wait(2f);
-        }
         static string Row(int i) => InventoryGui.instance.m_recipeRequirementList[i].transform.Find("res_amount").GetComponent<TMP_Text>().text;
         /// <summary>Opens the chest and clicks one of the plugin's rule buttons under it, as a player does.</summary>
         void Toggle(Container chest, string button)

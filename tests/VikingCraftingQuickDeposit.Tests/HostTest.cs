@@ -39,6 +39,15 @@ namespace VikingCraftingQuickDeposit.Tests
             return plugin;
         }
         protected static void Put(Inventory inventory, ItemDrop prefab, int count, int x, int y) => Assert.True(inventory.AddItem(prefab.m_itemData.Clone(), count, x, y));
+        /// <summary>Selects the recipe in the crafting panel and presses Craft, then lets any gathering finish.</summary>
+        protected static void Craft(Recipe recipe)
+        {
+            InventoryGui.instance.Show(null);
+            InventoryGui.instance.SetRecipe(recipe);
+            Engine.Frame();
+            InventoryGui.instance.OnCraftPressed();
+            Engine.Wait(2f);
+        }
         protected static int Count(Inventory inventory, ItemDrop prefab) => inventory.CountItems(prefab.m_itemData.m_shared.m_name);
         /// <summary>The labels the last frame drew.</summary>
         protected static string[] Labels => GUI.Screen.Where(c => c.Kind == "Label").Select(c => c.Text).ToArray();

@@ -54,13 +54,7 @@ namespace VikingCraftingQuickDeposit.Tests
             Assert.Equal(received[0].Transaction, received[1].Transaction);
 
             received.Clear();
-            var recipe = new Recipe { m_item = club, m_resources = new[] { new Piece.Requirement { m_resItem = Wood, m_amount = 5 } } };
-            InventoryGui.instance.m_recipes.Add(recipe);
-            InventoryGui.instance.Show(null);
-            InventoryGui.instance.SetRecipe(recipe);
-            Engine.Frame();
-            InventoryGui.instance.OnCraftPressed();
-            Engine.Wait(2f);
+            Craft(new Recipe { m_item = club, m_resources = new[] { new Piece.Requirement { m_resItem = Wood, m_amount = 5 } } });
             Assert.Equal(1, Count(Player.GetInventory(), club));
             VikingStoryteller.Plugin.Commit pull = Assert.Single(received);
             Assert.Equal(("crafting", 5), (pull.Source, pull.Quantity));
