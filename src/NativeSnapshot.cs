@@ -37,12 +37,12 @@ namespace VikingCraftingQuickDeposit
                 writer.Flush();using(SHA256 sha=SHA256.Create())bytes=sha.ComputeHash(stream.ToArray());
             }
             string itemType=snapshot.m_shared.m_itemType.ToString();
-            bool stackable=itemType!="Material"&&itemType!="Consumable"&&itemType!="Ammo"&&itemType!="AmmoNonEquipable"
+            bool equipment=itemType!="Material"&&itemType!="Consumable"&&itemType!="Ammo"&&itemType!="AmmoNonEquipable"
                 &&itemType!="Trophy"&&itemType!="Fish"&&itemType!="Misc";
             // The payload is the full save, including stack and grid position, unlike the hashed
             // identity.
             ItemRecord captured=new ItemRecord(snapshot.m_dropPrefab.name,BitConverter.ToString(bytes).Replace("-",""),
-                snapshot.m_shared.m_maxStackSize,carrier.GetArray(),stackable,snapshot.m_customData.Count>0,bridge.Inspect(snapshot),
+                snapshot.m_shared.m_maxStackSize,carrier.GetArray(),equipment,snapshot.m_customData.Count>0,bridge.Inspect(snapshot),
                 snapshot.m_shared.m_questItem,snapshot.m_durability,snapshot.m_quality,bridge.IsStandardMaterialMetadata(snapshot));
             return captured;
         }

@@ -259,13 +259,12 @@ namespace VikingCraftingQuickDeposit
                     }
                 }
             }
-            // With quality below 0 every quality is summed. Otherwise quality must match exactly,
-            // and world level must be at least the current one when required.
+            // With quality below 0 every quality is summed. Otherwise quality must match exactly.
+            // Either way world level must be at least the current one when required.
             return cache.Items.TryGetValue(name, out var counts)
                 ? counts.Where(c =>
-                    quality < 0 ||
-                    (c.Quality == quality &&
-                     (!matchWorldLevel || c.World >= Game.m_worldLevel))).Sum(c => c.Count)
+                    (quality < 0 || c.Quality == quality) &&
+                    (!matchWorldLevel || c.World >= Game.m_worldLevel)).Sum(c => c.Count)
                 : 0L;
         }
         private static bool CountStorage(Inventory __instance, string name,
