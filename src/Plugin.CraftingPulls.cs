@@ -94,7 +94,7 @@ namespace VikingCraftingQuickDeposit
         {
             // Harmony arguments are prefix, postfix, transpiler, finalizer. CountEnd is the
             // finalizer, so the count scope is restored even if the original throws.
-            MethodInfo built = AccessTools.Method(typeof(Player), "HaveRequirements", new Type[] { typeof(Piece), typeof(Player.RequirementMode) }); patches.Patch(built, new HarmonyMethod(typeof(Plugin), nameof(BuildCountBegin)), null, null, new HarmonyMethod(typeof(Plugin), nameof(CountEnd)));
+            patches.Patch(AccessTools.Method(typeof(Player), "HaveRequirements", new Type[] { typeof(Piece), typeof(Player.RequirementMode) }), new HarmonyMethod(typeof(Plugin), nameof(BuildCountBegin)), null, null, new HarmonyMethod(typeof(Plugin), nameof(CountEnd)));
             HookScoped(AccessTools.Method(typeof(Player), "HaveRequirementItems"), nameof(CraftCountBegin)); HookScoped(AccessTools.Method(typeof(InventoryGui), "SetupRequirement"), nameof(RequirementCountBegin));
             patches.Patch(AccessTools.Method(typeof(InventoryGui), "UpdateRecipeList"), new HarmonyMethod(typeof(DisplayCounts), nameof(DisplayCounts.BeginRefresh)), null, null, new HarmonyMethod(typeof(DisplayCounts), nameof(DisplayCounts.End)));
             patches.Patch(AccessTools.Method(typeof(InventoryGui), "SetupRequirement"), new HarmonyMethod(typeof(DisplayCounts), nameof(DisplayCounts.Begin)), null, null, new HarmonyMethod(typeof(DisplayCounts), nameof(DisplayCounts.End)));
@@ -292,7 +292,7 @@ namespace VikingCraftingQuickDeposit
                     quality, matchWorldLevel);
             // Caps the total at int.MaxValue, so a combined count of 3,000,000,000 reports
             // 2147483647. Returning false skips the original count.
-            __result = (int)Math.Min((long)int.MaxValue, count);
+            __result = (int)Math.Min(int.MaxValue, count);
             return false;
         }
         /// <summary>

@@ -206,7 +206,7 @@ namespace VikingCraftingQuickDeposit
                 IDictionary selection = EpicSelection(__instance);
                 string key = EpicCostKey(costs), options = EpicOptionKey(__instance);
                 self.actionRunning = true;
-                self.StartCoroutine(self.GatherEpic(panel, player, source, requirements, new EpicResumeScope { patch = new EpicPatchScope { self = self, player = player, __instance = __instance, __originalMethod = __originalMethod },
+                self.StartCoroutine(self.GatherEpic(panel, player, source, requirements, new EpicResumeScope { patch = new EpicPatchScope { self = self, player = player, target = __instance, action = __originalMethod },
                     panel = panel, source = source, selection = selection, key = key, options = options }.Resume));
                 return false;
             }

@@ -22,7 +22,7 @@ namespace VikingCraftingQuickDeposit
             if ((bool)CookingDone.Invoke(__instance, null) || !self.CookingRoom(__instance, player, false)) return true;
             ItemDrop chosen = self.CookingResource(__instance, player);
             if (chosen == null) { __result = false; self.Notify("No usable cooking ingredients in your inventory or accessible storage."); return false; }
-            var scope = new CookingScope { self = self, player = player, __instance = __instance, user = user };
+            var scope = new CookingScope { self = self, player = player, station = __instance, user = user };
             __result = self.StartRefill(player, chosen, scope.HasRoom, item => { refillNative++; try { return scope.AddItem(item); } finally { refillNative--; } });
             return false;
         }
@@ -78,7 +78,7 @@ namespace VikingCraftingQuickDeposit
                 if (!self.OrdinaryMaterial(item, true)) { __result = false; return false; }
                 drawable = drawable.Where(i => self.OrdinaryMaterial(i.m_itemData, true));
             }
-            var scope = new ShieldScope { self = self, player = player, __instance = __instance, sw = sw, user = user, item = item };
+            var scope = new ShieldScope { self = self, player = player, shield = __instance, sw = sw, user = user, item = item };
             // Without an item, a carried fuel is picked, then one in storage.
             // Two-pass match: first a fuel prefab equal to the used item in name, quality, world
             // level, equipped flag and drop prefab, then any prefab with the same name and

@@ -22,7 +22,7 @@ namespace VikingCraftingQuickDeposit
             {
                 // Only stacks whose m_worldLevel is not below Game.m_worldLevel count toward the
                 // group. Sums are taken as long so that large stacks cannot overflow int.
-                long c = player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == g.Key && !(i.m_worldLevel < Game.m_worldLevel)).Sum(i => (long)i.m_stack);
+                long c = player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == g.Key && i.m_worldLevel >= Game.m_worldLevel).Sum(i => (long)i.m_stack);
                 // The group needs its whole combined quantity. For example, entries of 20 and 15
                 // need at least 35 matching items on hand.
                 return c >= g.Sum(i => (long)i.m_stack);
@@ -32,12 +32,12 @@ namespace VikingCraftingQuickDeposit
         {
             public Plugin self;
             public Player player;
-            public object __instance;
-            public MethodBase __originalMethod;
+            public object target;
+            public MethodBase action;
         }
         private sealed class EpicResumeScope
         {
-            public Plugin.EpicPatchScope patch;
+            public EpicPatchScope patch;
             public Component panel;
             public Component source;
             public IDictionary selection;
@@ -48,7 +48,7 @@ namespace VikingCraftingQuickDeposit
                 // Gathering is asynchronous, so the panel, the source, the selection, the cost key
                 // and the option key are all compared again before the original method runs. If
                 // any of them differ, the action is cancelled and nothing is spent.
-                if (patch.self.EpicContext(panel, patch.player, source) && SameEpicSelection(selection, EpicSelection(patch.__instance)) && key == EpicCostKey(EpicCosts(patch.__instance)) && options == EpicOptionKey(patch.__instance)) patch.__originalMethod.Invoke(patch.__instance, null);
+                if (patch.self.EpicContext(panel, patch.player, source) && SameEpicSelection(selection, EpicSelection(patch.target)) && key == EpicCostKey(EpicCosts(patch.target)) && options == EpicOptionKey(patch.target)) patch.action.Invoke(patch.target, null);
                 else
                 { patch.self.Notify("Enchanting selection changed. Gathered materials remain in your inventory."); patch.self.CancelEpic(panel, patch.player, source); }
             }
@@ -56,7 +56,7 @@ namespace VikingCraftingQuickDeposit
         private sealed class NameMatchScope
         {
             public string name;
-            public bool Matches(ItemDrop.ItemData i) => i.m_shared.m_name == name && !(i.m_worldLevel < Game.m_worldLevel);
+            public bool Matches(ItemDrop.ItemData i) => i.m_shared.m_name == name && i.m_worldLevel >= Game.m_worldLevel;
         }
         private IEnumerator GatherEpic(Component panel, Player player, Component source, List<Ingredient> requirements, Action complete)
         {
@@ -82,7 +82,7 @@ namespace VikingCraftingQuickDeposit
         {
             public Plugin owner;
             public string prefab;
-            public bool Matches(ItemDrop.ItemData i) => owner.OrdinaryMaterial(i, true) && ((UnityEngine.Object)i.m_dropPrefab).name == prefab && !(i.m_worldLevel < Game.m_worldLevel);
+            public bool Matches(ItemDrop.ItemData i) => owner.OrdinaryMaterial(i, true) && i.m_dropPrefab.name == prefab && i.m_worldLevel >= Game.m_worldLevel;
         }
         private sealed class RefillScope
         {
@@ -98,7 +98,7 @@ namespace VikingCraftingQuickDeposit
                 // disappeared while items were being pulled.
                 if (!ready())
                 { owner.Notify("Refill cancelled: target unavailable or full. Gathered fuel stays in your inventory."); return false; }
-                ItemDrop.ItemData item = owner.RefillItem(player, ((UnityEngine.Object)resource).name);
+                ItemDrop.ItemData item = owner.RefillItem(player, resource.name);
                 if (item == null) return false;
                 // These are counters rather than flags so that nested refills can raise them
                 // again. They are lowered in the finally block so that a throwing consume cannot
@@ -124,17 +124,17 @@ namespace VikingCraftingQuickDeposit
         {
             public Plugin self;
             public Player player;
-            public Smelter __instance;
+            public Smelter smelter;
             public Switch sw;
             public Humanoid user;
-            public bool HasRoom() => self.SmelterRoom(__instance, player, false);
-            public bool AddFuel(ItemDrop.ItemData chosen) => (bool)SmelterFuel.Invoke(__instance, new object[] { sw, user, chosen });
+            public bool HasRoom() => self.SmelterRoom(smelter, player, false);
+            public bool AddFuel(ItemDrop.ItemData chosen) => (bool)SmelterFuel.Invoke(smelter, new object[] { sw, user, chosen });
         }
         private sealed class SmelterOreScope
         {
             public Plugin self;
             public Player player;
-            public Smelter __instance;
+            public Smelter smelter;
             public Switch sw;
             public Humanoid user;
             public ItemDrop.ItemData item;
@@ -142,20 +142,20 @@ namespace VikingCraftingQuickDeposit
             /// Items are matched by prefab name rather than by instance, so any stack of the same
             /// prefab qualifies.
             /// </summary>
-            public bool SameItem(ItemDrop i) => ((UnityEngine.Object)i).name == ((UnityEngine.Object)item.m_dropPrefab).name;
-            public bool HasRefillItem(ItemDrop i) => !(self.RefillItem(player, ((UnityEngine.Object)i).name) == null);
+            public bool SameItem(ItemDrop i) => i.name == item.m_dropPrefab.name;
+            public bool HasRefillItem(ItemDrop i) => self.RefillItem(player, i.name) != null;
             public bool CanRefill(ItemDrop i) => self.HasRefill(player, i);
-            public bool HasRoom() => self.SmelterRoom(__instance, player, true);
-            public bool AddOre(ItemDrop.ItemData chosen) => (bool)SmelterOre.Invoke(__instance, new object[] { sw, user, chosen });
+            public bool HasRoom() => self.SmelterRoom(smelter, player, true);
+            public bool AddOre(ItemDrop.ItemData chosen) => (bool)SmelterOre.Invoke(smelter, new object[] { sw, user, chosen });
         }
         private sealed class FireScope
         {
             public Plugin self;
             public Player player;
-            public Fireplace __instance;
+            public Fireplace fire;
             public Humanoid user;
-            public bool HasRoom() => self.FireRoom(__instance, player);
-            public bool AddFuel(ItemDrop.ItemData chosen) => __instance.UseItem(user, chosen);
+            public bool HasRoom() => self.FireRoom(fire, player);
+            public bool AddFuel(ItemDrop.ItemData chosen) => fire.UseItem(user, chosen);
         }
         private sealed class ConversionScope
         {
@@ -167,38 +167,38 @@ namespace VikingCraftingQuickDeposit
         {
             public Plugin owner;
             public Player player;
-            public bool HasRefillItem(ItemDrop i) => !(owner.RefillItem(player, ((UnityEngine.Object)i).name) == null);
+            public bool HasRefillItem(ItemDrop i) => owner.RefillItem(player, i.name) != null;
             public bool CanRefill(ItemDrop i) => owner.HasRefill(player, i);
         }
         private sealed class CookingFuelScope
         {
             public Plugin self;
             public Player player;
-            public CookingStation __instance;
+            public CookingStation station;
             public Switch sw;
             public Humanoid user;
-            public bool HasRoom() => self.CookingRoom(__instance, player, true);
-            public bool AddFuel(ItemDrop.ItemData chosen) => (bool)CookingFuel.Invoke(__instance, new object[] { sw, user, chosen });
+            public bool HasRoom() => self.CookingRoom(station, player, true);
+            public bool AddFuel(ItemDrop.ItemData chosen) => (bool)CookingFuel.Invoke(station, new object[] { sw, user, chosen });
         }
         private sealed class CookingScope
         {
             public Plugin self;
             public Player player;
-            public CookingStation __instance;
+            public CookingStation station;
             public Humanoid user;
             /// <summary>
             /// There must be room at the station, and the station must not report itself done.
             /// </summary>
-            public bool HasRoom() => self.CookingRoom(__instance, player, false) && !(bool)CookingDone.Invoke(__instance, null);
+            public bool HasRoom() => self.CookingRoom(station, player, false) && !(bool)CookingDone.Invoke(station, null);
             public bool AddItem(ItemDrop.ItemData chosen)
             {
                 // The previous target and choice are saved and restored rather than cleared, so a
                 // nested call leaves the outer values intact even if Interact throws.
                 var old = cookingTarget;
                 var choice = cookingChoice;
-                cookingTarget = __instance;
+                cookingTarget = station;
                 cookingChoice = chosen;
-                try { return (bool)CookingInteract.Invoke(__instance, new object[] { user }); }
+                try { return (bool)CookingInteract.Invoke(station, new object[] { user }); }
                 finally { cookingTarget = old; cookingChoice = choice; }
             }
         }
@@ -206,15 +206,15 @@ namespace VikingCraftingQuickDeposit
         {
             public Plugin self;
             public Player player;
-            public ShieldGenerator __instance;
+            public ShieldGenerator shield;
             public Switch sw;
             public Humanoid user;
             public ItemDrop.ItemData item;
-            public bool SameItem(ItemDrop i) => ((UnityEngine.Object)i).name == ((UnityEngine.Object)item.m_dropPrefab).name;
-            public bool HasRefillItem(ItemDrop i) => !(self.RefillItem(player, ((UnityEngine.Object)i).name) == null);
+            public bool SameItem(ItemDrop i) => i.name == item.m_dropPrefab.name;
+            public bool HasRefillItem(ItemDrop i) => self.RefillItem(player, i.name) != null;
             public bool CanRefill(ItemDrop i) => self.HasRefill(player, i);
-            public bool HasRoom() => self.ShieldRoom(__instance, player);
-            public bool AddFuel(ItemDrop.ItemData choice) => (bool)ShieldFuel.Invoke(__instance, new object[] { sw, user, choice });
+            public bool HasRoom() => self.ShieldRoom(shield, player);
+            public bool AddFuel(ItemDrop.ItemData choice) => (bool)ShieldFuel.Invoke(shield, new object[] { sw, user, choice });
         }
         private sealed class RefillAnyScope
         {
@@ -241,8 +241,8 @@ namespace VikingCraftingQuickDeposit
         }
         private sealed class AutoFuelToggleScope
         {
-            public Fireplace __instance;
-            public void Toggle(long sender, long id) => Instance.ToggleAutoFuel(__instance, sender, id);
+            public Fireplace fire;
+            public void Toggle(long sender, long id) => Instance.ToggleAutoFuel(fire, sender, id);
         }
         private IEnumerator AutoFuelOne(Fireplace fire, Player player)
         {
@@ -250,17 +250,17 @@ namespace VikingCraftingQuickDeposit
             try
             {
                 // Auto-refuel only runs for the local player.
-                if ((UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer || !AutoFuelEligible(fire, player)) yield break;
+                if (player != Player.m_localPlayer || !AutoFuelEligible(fire, player)) yield break;
                 yield return fuelOwnership.Acquire(fire, player, acquisition);
                 if (!acquisition.Granted) yield break;
                 // Every later step re-checks eligibility and also re-checks that this operation
                 // still owns the fire, because ownership can be lost while the coroutine waits.
                 Func<bool> ready = () => AutoFuelReady(fire, player) && FuelOwnership.Holds(fire, acquisition.Operation);
                 if (!ready()) yield break;
-                string prefab = ((UnityEngine.Object)fire.m_fuelItem).name;
+                string prefab = fire.m_fuelItem.name;
                 // Matching uses the same filters as the refill item lookup, so that held counts
                 // only usable fuel.
-                int held = player.GetInventory().GetAllItems().Where(i => OrdinaryMaterial(i, true) && ((UnityEngine.Object)i.m_dropPrefab).name == prefab && !(i.m_worldLevel < Game.m_worldLevel)).Sum(i => i.m_stack);
+                int held = player.GetInventory().GetAllItems().Where(i => OrdinaryMaterial(i, true) && i.m_dropPrefab.name == prefab && i.m_worldLevel >= Game.m_worldLevel).Sum(i => i.m_stack);
                 List<Ingredient> wanted = new List<Ingredient>();
                 // The request is one more than the amount already carried, so exactly one extra
                 // item is pulled. For example, holding 3 wood requests 4. The checked keyword
@@ -273,7 +273,7 @@ namespace VikingCraftingQuickDeposit
                     if (item == null) return;
                     refillNative++;
                     physicalOnly++;
-                    try { fire.UseItem((Humanoid)player, item); }
+                    try { fire.UseItem(player, item); }
                     finally { physicalOnly--; refillNative--; InvalidateMaterials(); }
                 }, "auto_refuel_pull", c => ready() && Vector3.Distance(c.transform.position, fire.transform.position) <= PullRadius(false), null);
             }
@@ -304,7 +304,7 @@ namespace VikingCraftingQuickDeposit
             /// <summary>
             /// Unity's overloaded equality also treats a destroyed container as null.
             /// </summary>
-            public bool Eligible(Container c) => (UnityEngine.Object)c != (UnityEngine.Object)null && ContainerStorage.Eligible(c, player, range, use);
+            public bool Eligible(Container c) => c != null && ContainerStorage.Eligible(c, player, range, use);
             public float DistanceSq(Container c) => (c.transform.position - player.transform.position).sqrMagnitude;
         }
         private sealed class DepositScope
@@ -315,7 +315,7 @@ namespace VikingCraftingQuickDeposit
             /// The local player must be set, alive and the current player, and storage must be
             /// ready.
             /// </summary>
-            public bool Ready() => owner.StorageReady && (UnityEngine.Object)player != (UnityEngine.Object)null && (UnityEngine.Object)player == (UnityEngine.Object)Player.m_localPlayer && !player.IsDead();
+            public bool Ready() => owner.StorageReady && player != null && player == Player.m_localPlayer && !player.IsDead();
             public InventoryRecord CapturePlayer() => ContainerStorage.CapturePlayer(player, owner.bridge, owner.favorites);
         }
         private sealed class UseScope
@@ -324,16 +324,16 @@ namespace VikingCraftingQuickDeposit
         }
         private sealed class ChestScope
         {
-            public Plugin.UseScope useScope;
-            public Plugin.DepositScope deposit;
+            public UseScope useScope;
+            public DepositScope deposit;
             public Container chest;
             public InventoryRecord Capture() => ContainerStorage.Capture(chest, deposit.player, deposit.owner.Radius(), useScope.use, deposit.owner.bridge).Inventory;
         }
         private sealed class ChestHoldScope
         {
-            public Plugin.ChestScope chestScope;
-            public Plugin.UseScope useScope;
-            public Plugin.DepositScope deposit;
+            public ChestScope chestScope;
+            public UseScope useScope;
+            public DepositScope deposit;
             public ChestOwnership.Acquisition acquired;
             /// <summary>
             /// Ownership alone is not enough. The chest must also still pass the eligibility check,

@@ -151,7 +151,7 @@ namespace VikingCraftingQuickDeposit
                             batch = MaterialPull.Plan(beforeBag, before, requirements, building, currentMissing());
                             if (batch.Lines.Count == 0) continue;
                             NativeInventoryEndpoint[] ep = new NativeInventoryEndpoint[] {
-                                new NativeInventoryEndpoint(beforeBag.Id, ((Humanoid)player).GetInventory(), () => StorageReady && player != null && player == Player.m_localPlayer && !player.IsDead(), () => CraftBag(player), true),
+                                new NativeInventoryEndpoint(beforeBag.Id, player.GetInventory(), () => StorageReady && player != null && player == Player.m_localPlayer && !player.IsDead(), () => CraftBag(player), true),
                                 new NativeInventoryEndpoint(before.Id, chest.GetInventory(), () => ChestOwnership.Holds(chest, acquired.Operation) && ContainerStorage.Eligible(chest, player, range, use) && (extraAccess == null || extraAccess(chest)), () => CraftChest(chest, player, range, use), false)
                             };
                             batch.Purpose = purpose;

@@ -47,8 +47,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
             foreach (var chest in AvailableStorage(player, Radius(), use)) {
                 // The coroutine yields between chests, so the player is checked again for each
                 // one. A changed or dead player ends the pass.
-                bool active = !(player == null || player != Player.m_localPlayer || player.IsDead());
-                if (!active) break;
+                if (player == null || player != Player.m_localPlayer || player.IsDead()) break;
                 bool eligible = false;
                 try {
                     // This probe runs before locking, so a chest with nothing to move is never
@@ -73,7 +72,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
                         var plan = PlanStorage(action, inventory, data.Inventory); if (!plan.Any()) continue;
                         batch = TransferBatch.Prepare(new[] { inventory, data.Inventory }, plan);
                         result = NativeTransfer.Execute(batch, new[] {
-                            new NativeInventoryEndpoint(inventory.Id, ((Humanoid)player).GetInventory(), () => player != null && player == Player.m_localPlayer && !((Character)player).IsDead(), () => ContainerStorage.CapturePlayer(player, bridge, favorites), true),
+                            new NativeInventoryEndpoint(inventory.Id, player.GetInventory(), () => player != null && player == Player.m_localPlayer && !player.IsDead(), () => ContainerStorage.CapturePlayer(player, bridge, favorites), true),
                             new NativeInventoryEndpoint(data.Inventory.Id, chest.GetInventory(), new ChestHoldScope { chestScope = new ChestScope { chest = chest }, useScope = new UseScope { use = use }, deposit = new DepositScope { player = player, owner = this }, acquired = acquired }.Holds, () => ContainerStorage.Capture(chest, player, Radius(), use, bridge).Inventory)
                         }, journal.Prepare, DeferCompletion(journal));
                         if (result.Committed) operation = journal.InspectPending().Operation;
