@@ -32,24 +32,24 @@ namespace VikingCraftingQuickDeposit
         private static long Now() { return ZNet.instance == null ? 0 : ZNet.instance.GetTime().Ticks; }
         public static bool Leased(Container chest)
         {
-            var z = ContainerStorage.View(chest);
+            var view = ContainerStorage.View(chest);
             // A lease counts only while unexpired and naming an operation. Release clears both.
-            return z != null && z.IsValid() && z.GetZDO().GetLong(Until, 0) > Now() && !string.IsNullOrEmpty(z.GetZDO().GetString(Lease, ""));
+            return view != null && view.IsValid() && view.GetZDO().GetLong(Until, 0) > Now() && !string.IsNullOrEmpty(view.GetZDO().GetString(Lease, ""));
         }
         public static bool Holds(Container chest, string operation)
         {
-            var z = ContainerStorage.View(chest);
+            var view = ContainerStorage.View(chest);
             // Holding also requires local ZDO ownership, which the granting peer hands over
             // together with the lease.
-            return z != null && z.IsValid() && z.IsOwner() && Leased(chest) && z.GetZDO().GetString(Lease, "") == operation;
+            return view != null && view.IsValid() && view.IsOwner() && Leased(chest) && view.GetZDO().GetString(Lease, "") == operation;
         }
         public static void Release(Container chest, string operation)
         {
             // Only the holder of this operation clears the lease. A call from anyone else does
             // nothing.
             if (!Holds(chest, operation)) return;
-            var z = ContainerStorage.View(chest).GetZDO();
-            z.Set(Lease, ""); z.Set(Until, 0L);
+            var zdo = ContainerStorage.View(chest).GetZDO();
+            zdo.Set(Lease, ""); zdo.Set(Until, 0L);
         }
         public static void Refresh(Container chest) { Load.Invoke(chest, null); }
         private static bool WardAccess(Container chest, long player)
@@ -78,13 +78,13 @@ namespace VikingCraftingQuickDeposit
         public void Register(Container chest)
         {
             if (chest == null || registered.ContainsKey(chest)) return;
-            var z = ContainerStorage.View(chest);
-            if (z == null || !z.IsValid()) return;
+            var view = ContainerStorage.View(chest);
+            if (view == null || !view.IsValid()) return;
             var id = ContainerStorage.Identity(chest); var rpc = "VCQD_Own_" + id; var response = "VCQD_OwnReply_" + id;
-            z.Register<string, long>(rpc, (sender, operation, player) => Request(chest, sender, operation, player, response));
+            view.Register<string, long>(rpc, (sender, operation, player) => Request(chest, sender, operation, player, response));
             // A reply counts only for a pending operation, and only from the peer that owned the
             // ZDO when the request was sent.
-            z.Register<string, bool>(response, (sender, operation, granted) => { Reply r; if (replies.TryGetValue(operation, out r) && sender == r.Owner) { r.Received = true; r.Granted = granted; } });
+            view.Register<string, bool>(response, (sender, operation, granted) => { Reply r; if (replies.TryGetValue(operation, out r) && sender == r.Owner) { r.Received = true; r.Granted = granted; } });
             registered.Add(chest, rpc);
         }
         public void Forget(Container chest) { registered.Remove(chest); }
@@ -98,46 +98,46 @@ namespace VikingCraftingQuickDeposit
         }
         private void Request(Container chest, long sender, string operation, long playerId, string response)
         {
-            var z = ContainerStorage.View(chest);
+            var view = ContainerStorage.View(chest);
             // Only the current ZDO owner may grant. Other peers and malformed operation ids get no
             // reply, so the requester times out.
-            if (z == null || !z.IsValid() || !z.IsOwner()) return;
+            if (view == null || !view.IsValid() || !view.IsOwner()) return;
             Guid token;
             if (operation == null || operation.Length != 32 || !Guid.TryParseExact(operation, "N", out token)) return;
             var granted = false;
             try
             {
                 var player = Player.GetPlayer(playerId);
-                var playerZ = player == null ? null : player.GetComponent<ZNetView>();
-                if (playerZ != null && playerZ.IsValid() && playerZ.GetZDO().GetOwner() == sender && !player.IsDead() && !chest.IsInUse() && !Leased(chest) && (chest.m_wagon == null || !chest.m_wagon.InUse()) &&
+                var playerView = player == null ? null : player.GetComponent<ZNetView>();
+                if (playerView != null && playerView.IsValid() && playerView.GetZDO().GetOwner() == sender && !player.IsDead() && !chest.IsInUse() && !Leased(chest) && (chest.m_wagon == null || !chest.m_wagon.InUse()) &&
                     chest.GetComponentInParent<Player>() == null && chest.GetComponent<TombStone>() == null && Vector3.Distance(player.transform.position, chest.transform.position) <= radius() &&
                     ((bool)Access.Invoke(chest, new object[] { playerId })) && WardAccess(chest, playerId))
                 {
                     // The lease is written before ownership moves, so the ZDO forced to the
                     // requester already carries it. The 12 s lease outlasts the requester's 5 s
                     // wait.
-                    var d = z.GetZDO(); d.Set(Lease, operation); d.Set(Until, Now() + TimeSpan.FromSeconds(12).Ticks); d.SetOwner(sender);
-                    ZDOMan.instance.ForceSendZDO(sender, d.m_uid);
+                    var zdo = view.GetZDO(); zdo.Set(Lease, operation); zdo.Set(Until, Now() + TimeSpan.FromSeconds(12).Ticks); zdo.SetOwner(sender);
+                    ZDOMan.instance.ForceSendZDO(sender, zdo.m_uid);
                     granted = true;
                 }
             }
             catch { granted = false; }
             // Any failure during the checks becomes a refusal, and a reply is still sent.
-            z.InvokeRPC(sender, response, operation, granted);
+            view.InvokeRPC(sender, response, operation, granted);
         }
         public sealed class Acquisition { public bool Granted; public string Operation, Error; }
         public IEnumerator Acquire(Container chest, Player player, Acquisition result)
         {
             result.Operation = Guid.NewGuid().ToString("N"); Register(chest);
-            var z = ContainerStorage.View(chest); string rpc;
-            if (player == null || z == null || !z.IsValid() || !registered.TryGetValue(chest, out rpc)) { result.Error = "Storage unavailable"; yield break; }
+            var view = ContainerStorage.View(chest); string rpc;
+            if (player == null || view == null || !view.IsValid() || !registered.TryGetValue(chest, out rpc)) { result.Error = "Storage unavailable"; yield break; }
             // Registered before the request goes out, so an immediate reply is not dropped.
-            var reply = new Reply { Owner = z.GetZDO().GetOwner() }; replies.Add(result.Operation, reply);
+            var reply = new Reply { Owner = view.GetZDO().GetOwner() }; replies.Add(result.Operation, reply);
             // The finally runs on every exit, including yield break. An acquisition that was not
             // granted drops any lease this operation still holds.
             try
             {
-                z.InvokeRPC(rpc, result.Operation, player.GetPlayerID());
+                view.InvokeRPC(rpc, result.Operation, player.GetPlayerID());
                 var end = Time.realtimeSinceStartup + 5f;
                 // Waiting stops after 5 s of real time, or when the chest is destroyed or the
                 // player is no longer the local one.

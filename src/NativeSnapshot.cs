@@ -17,7 +17,7 @@ namespace VikingCraftingQuickDeposit
             if(item==null||item.m_shared==null||item.m_dropPrefab==null||bridge==null)throw new ArgumentException("Item is not initialized");
             // Stack and quality must be 1..65535; world level and grid position 0..255.
             if(item.m_stack<1||item.m_stack>65535||item.m_quality<1||item.m_quality>65535||item.m_customData==null)throw new ArgumentException("Item exceeds native serialization limits");
-            if(float.IsNaN(item.m_durability)||float.IsInfinity(item.m_durability)||item.m_durability<0f||item.m_durability>2.147483e+07f||item.m_worldLevel<0||item.m_worldLevel>255||item.m_gridPos.x<0||item.m_gridPos.x>255||item.m_gridPos.y<0||item.m_gridPos.y>255)throw new ArgumentException("Item has invalid native state");
+            if(float.IsNaN(item.m_durability)||float.IsInfinity(item.m_durability)||item.m_durability<0f||item.m_durability>StorageDefaults.MaxSerializableDurability||item.m_worldLevel<0||item.m_worldLevel>255||item.m_gridPos.x<0||item.m_gridPos.x>255||item.m_gridPos.y<0||item.m_gridPos.y>255)throw new ArgumentException("Item has invalid native state");
             // Saving works on a clone so the live item is never touched.
             ItemDrop.ItemData snapshot=item.Clone();
             ZPackage carrier=new ZPackage();snapshot.Save(carrier);
@@ -41,10 +41,9 @@ namespace VikingCraftingQuickDeposit
                 &&itemType!="Trophy"&&itemType!="Fish"&&itemType!="Misc";
             // The payload is the full save, including stack and grid position, unlike the hashed
             // identity.
-            ItemRecord captured=new ItemRecord(snapshot.m_dropPrefab.name,BitConverter.ToString(bytes).Replace("-",""),
+            return new ItemRecord(snapshot.m_dropPrefab.name,BitConverter.ToString(bytes).Replace("-",""),
                 snapshot.m_shared.m_maxStackSize,carrier.GetArray(),equipment,snapshot.m_customData.Count>0,bridge.Inspect(snapshot),
                 snapshot.m_shared.m_questItem,snapshot.m_durability,snapshot.m_quality,bridge.IsStandardMaterialMetadata(snapshot));
-            return captured;
         }
         /// <summary>
         /// Starts from a clone of the catalog prefab's item, then loads the saved state over it.

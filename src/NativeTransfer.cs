@@ -112,9 +112,9 @@ namespace VikingCraftingQuickDeposit
                     var copies = new List<ItemDrop.ItemData>();
                     foreach (var stack in after.Stacks)
                     {
-                        var sourceInventory = batch.Before.First(i => i.Id == after.Id).Stacks.FirstOrDefault(s => s.Slot == stack.Slot);
+                        var sourceStack = batch.Before.First(i => i.Id == after.Id).Stacks.FirstOrDefault(s => s.Slot == stack.Slot);
                         ItemDrop.ItemData copy;
-                        if (sourceInventory == null || sourceInventory.Item.Identity != stack.Item.Identity || !currentItems.TryGetValue(stack.Slot, out copy))
+                        if (sourceStack == null || sourceStack.Item.Identity != stack.Item.Identity || !currentItems.TryGetValue(stack.Slot, out copy))
                         {
                             copy = NativeSnapshot.Restore(stack.Item);
                             copy.m_stack = stack.Count;

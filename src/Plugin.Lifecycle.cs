@@ -134,7 +134,7 @@ namespace VikingCraftingQuickDeposit
         {
             // Set first because the static Harmony callbacks reach the plugin through Instance.
             Instance = this;
-            radius = Config.Bind("Quick Deposit", "RadiusMetres", 250f, "Storage radius in metres. Positive, finite values only. Current search indexes loaded accessible storage; server-wide discovery is in development.");
+            radius = Config.Bind("Quick Deposit", "RadiusMetres", StorageDefaults.DepositRadiusMetres, "Storage radius in metres. Positive, finite values only. Current search indexes loaded accessible storage; server-wide discovery is in development.");
             discovery = Config.Bind("Discovery", "LearnRecipesFromChests", true, "Learn materials from accessible storage using normal recipe discovery. Learned recipes remain known when this is disabled.");
             searchKey = Config.Bind("Input", "ChestSearch", new KeyboardShortcut(KeyCode.F, KeyCode.LeftControl), "Open chest search (default Ctrl+F). Escape closes the window without opening the game menu.");
             SetupActions();
@@ -159,7 +159,7 @@ namespace VikingCraftingQuickDeposit
         /// Values that are zero, negative, NaN or infinite fall back to 250 before ConfiguredRadius
         /// sees them.
         /// </summary>
-        float Radius() { float value = radius.Value; return ConfiguredRadius(0, value <= 0f || float.IsNaN(value) || float.IsInfinity(value) ? 250f : value); }
+        float Radius() { float value = radius.Value; return ConfiguredRadius(0, value <= 0f || float.IsNaN(value) || float.IsInfinity(value) ? StorageDefaults.DepositRadiusMetres : value); }
         private void Update()
         {
             if (!ready) return;

@@ -12,7 +12,7 @@ namespace VikingCraftingQuickDeposit
 {
     public sealed partial class Plugin : BaseUnityPlugin
     {
-        private readonly System.Collections.Generic.Dictionary<ZRpc, Observation> observations = new System.Collections.Generic.Dictionary<ZRpc, Observation>(); private readonly System.Collections.Generic.Dictionary<ZRpc, float> storageConnections = new System.Collections.Generic.Dictionary<ZRpc, float>(); private readonly System.Collections.Generic.Dictionary<long, float> nextServerAction = new System.Collections.Generic.Dictionary<long, float>(); private readonly MaterialCache craftCounts = new MaterialCache();
+        private readonly Dictionary<ZRpc, Observation> observations = new Dictionary<ZRpc, Observation>(); private readonly Dictionary<ZRpc, float> storageConnections = new Dictionary<ZRpc, float>(); private readonly Dictionary<long, float> nextServerAction = new Dictionary<long, float>(); private readonly MaterialCache craftCounts = new MaterialCache();
         private readonly MaterialCache buildCounts = new MaterialCache();
         private readonly Dictionary<string, Sprite> itemIcons = new Dictionary<string, Sprite>();
         private readonly List<Flight> flights = new List<Flight>();
@@ -141,8 +141,8 @@ namespace VikingCraftingQuickDeposit
             targetText.Clear(); supplyReady = false; supplyError = "";
             // The section name carries the player id, so each character has its own rules.
             // InvariantCulture keeps that name the same in every locale.
-            supplySetting = Config.Bind("Supplies " + player.GetPlayerID().ToString(System.Globalization.CultureInfo.InvariantCulture), "ItemRules", "", "Character-specific deposit blacklist and restock totals. Edit using the in-game storage window.");
-            favoriteSetting = Config.Bind("Supplies " + player.GetPlayerID().ToString(System.Globalization.CultureInfo.InvariantCulture), "FavoriteSlots", "", "Protected inventory coordinates. Items in these slots cannot be deposited or consumed by remote crafting/building; empty protected slots are not filled automatically.");
+            supplySetting = Config.Bind("Supplies " + player.GetPlayerID().ToString(CultureInfo.InvariantCulture), "ItemRules", "", "Character-specific deposit blacklist and restock totals. Edit using the in-game storage window.");
+            favoriteSetting = Config.Bind("Supplies " + player.GetPlayerID().ToString(CultureInfo.InvariantCulture), "FavoriteSlots", "", "Protected inventory coordinates. Items in these slots cannot be deposited or consumed by remote crafting/building; empty protected slots are not filled automatically.");
             // supplyReady becomes true only when both settings decode. On failure the stored
             // strings are left as they were, because every writer checks supplyReady first.
             try { supplies = SupplyPreferences.Decode(supplySetting.Value); favorites = FavoriteSlots.Decode(favoriteSetting.Value); supplyReady = true; }
